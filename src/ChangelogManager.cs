@@ -85,13 +85,13 @@ namespace GalsaTra
         }
 
         /// <summary>
-        /// Delete locations count in the old text and insert locations in the new text. For
-        /// example, EQUAL "ab", DELETE "c", INSERT "xy" gives d at 2 and i at 2.
+        /// Delete and insert locations both count in the new text as far as it is edited, since
+        /// replay applies the entries one after another. For example, EQUAL "ab", DELETE "c",
+        /// INSERT "xy" gives d at 2 and i at 2.
         /// </summary>
         public static List<Entry> DiffsToEntries(List<DiffMatchPatch.Diff> diffs, long snapshotId)
         {
             List<Entry> entriesList = new List<Entry>();
-            int cursorOriginal = 0;
             int cursorNew = 0;
 
             foreach (var diff in diffs)
@@ -101,8 +101,7 @@ namespace GalsaTra
 
                 if (diff.operation == DiffMatchPatch.Operation.DELETE)
                 {
-                    entriesList.Add(new Entry { Type = "d", Content = diff.text, Location = cursorOriginal, SnapshotId = snapshotId });
-                    cursorOriginal += diff.text.Length;
+                    entriesList.Add(new Entry { Type = "d", Content = diff.text, Location = cursorNew, SnapshotId = snapshotId });
                 }
                 else if (diff.operation == DiffMatchPatch.Operation.INSERT)
                 {
@@ -111,7 +110,6 @@ namespace GalsaTra
                 }
                 else
                 {
-                    cursorOriginal += diff.text.Length;
                     cursorNew += diff.text.Length;
                 }
             }

@@ -50,7 +50,7 @@ namespace GalsaTra.Tests
         }
 
         [Theory]
-        [InlineData("abc", "abxyz")]
+        [InlineData("abcd", "aXYcZ")]
         public void RecordEdit_ReadsExactlyTheNewTextBack(string oldText, string newText)
         {
             var doc = new Document();
