@@ -32,7 +32,8 @@ namespace GalsaTra
         {
             try
             {
-                XDocument doc = XDocument.Parse(xmlString);
+                // An XmlTextReader keeps the CRLF line breaks in the CDATA text as they were written.
+                XDocument doc = XDocument.Load(new XmlTextReader(new System.IO.StringReader(xmlString)));
                 // A missing "p" reads as 0 and a missing "s" as empty content. A non-numeric "p"
                 // throws, so the method returns null.
                 var entries = doc.Descendants()
@@ -164,7 +165,7 @@ namespace GalsaTra
             if (entries == null || entries.Count == 0) return part;
             try
             {
-                var xdoc = XDocument.Parse(part.XML);
+                var xdoc = XDocument.Load(new XmlTextReader(new System.IO.StringReader(part.XML)));
                 var root = xdoc.Root;
                 if (root == null || root.Name.LocalName != "l") return part;
 

@@ -51,6 +51,7 @@ namespace GalsaTra.Tests
 
         [Theory]
         [InlineData("abcd", "aXYcZ")]
+        [InlineData("one\r\ntwo\r\n", "one\r\ntwo three\r\nfour")]
         public void RecordEdit_ReadsExactlyTheNewTextBack(string oldText, string newText)
         {
             var doc = new Document();
@@ -77,6 +78,7 @@ namespace GalsaTra.Tests
         [InlineData("<e t='1' o='i' p='0'><s>abc</s></e><e t='1' o='i' p='5'><s>d</s></e>", "abc  d")]
         [InlineData("<e t='1' o='i' p='0'><s>abcdef</s></e><e t='2' o='d' p='4'><s>xyz</s></e>", "abcd")]
         [InlineData("<e o='i' p='x'><s>a</s></e>", null)]
+        [InlineData("<e o='i'><s><![CDATA[a\r\nb\rc]]></s></e>", "a\r\nb\r\nc")]
         public void Replay_FollowsTheLogsRules(string entries, string expected)
         {
             Assert.Equal(expected, ChangelogManager.ReconstructFromXml($"<l>{entries}</l>"));
