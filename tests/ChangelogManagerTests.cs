@@ -42,7 +42,7 @@ namespace GalsaTra.Tests
             var entries = ChangelogManager.DiffsToEntries(diffs, 7);
             Assert.Equal(new[] { "d c 2", "i xy 2" }, entries.Select(e => $"{e.Type} {e.Content} {e.Location}"));
 
-            part = ChangelogManager.AppendEntries(doc, part, entries);
+            ChangelogManager.AppendEntries(doc, part, entries);
             part = Record(doc, "abxyz", 0);
             Assert.Equal(new[] { null, "7", "7", null },
                 XDocument.Parse(part.XML).Root.Elements().Select(e => (string)e.Attribute("sid")));
