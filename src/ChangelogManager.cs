@@ -129,8 +129,9 @@ namespace GalsaTra
                 var normalizedText = currentText.Replace("\r\n", "\r").Replace("\r", "\r\n");
                 long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-                // Seeds the log with the whole current text as one insert at 0.
-                string xmlString = $"<l xmlns=\"{XML_NAMESPACE}\"><e t=\"{now}\" o=\"i\" p=\"0\"><s><![CDATA[{normalizedText}]]></s></e></l>";
+                // Seeds the log with the whole current text as one insert at 0. A "]]>" in the text
+                // is split across two CDATA sections, as AppendEntries' writer does, so it stays text.
+                string xmlString = $"<l xmlns=\"{XML_NAMESPACE}\"><e t=\"{now}\" o=\"i\" p=\"0\"><s><![CDATA[{normalizedText.Replace("]]>", "]]]]><![CDATA[>")}]]></s></e></l>";
                 return doc.CustomXMLParts.Add(xmlString);
             }
             catch (Exception) { return null; }

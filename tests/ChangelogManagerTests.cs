@@ -51,6 +51,7 @@ namespace GalsaTra.Tests
         [Theory]
         [InlineData("abcd", "aXYcZ")]
         [InlineData("one\r\ntwo\r\n", "one\r\ntwo three\r\nfour")]
+        [InlineData("a]]>b", "a]]>b]]>c")]
         public void RecordEdit_ReadsExactlyTheNewTextBack(string oldText, string newText)
         {
             var doc = new Document();
