@@ -40,7 +40,7 @@ namespace GalsaTra
                                  .Where(e => e.Name.LocalName == "e")
                                  .Select(e => new
                                  {
-                                     Operation = (string)e.Attribute("t") ?? "",
+                                     Timestamp = (string)e.Attribute("t") ?? "",
                                      OpCode = (string)e.Attribute("o") ?? "",
                                      Position = int.Parse((string)e.Attribute("p") ?? "0"),
                                      Content = e.Elements().FirstOrDefault(el => el.Name.LocalName == "s")?.Value ?? ""
@@ -49,7 +49,7 @@ namespace GalsaTra
                 var sb = new System.Text.StringBuilder();
                 // Apply in APPARITION order (oldest to newest).
                 // The sequence of positions in the XML is already consistent with the current document state.
-                foreach (var batch in entries.GroupBy(e => e.Operation).ToList())
+                foreach (var batch in entries.GroupBy(e => e.Timestamp).ToList())
                 {
                     foreach (var action in batch)
                     {
