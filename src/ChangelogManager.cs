@@ -47,7 +47,7 @@ namespace GalsaTra
                                  }).ToList();
 
                 var sb = new System.Text.StringBuilder();
-                // Apply in APPARITION order (oldest to newest).
+                // Apply in order of appearance (oldest to newest).
                 // The sequence of positions in the XML is already consistent with the current document state.
                 foreach (var batch in entries.GroupBy(e => e.Timestamp).ToList())
                 {
