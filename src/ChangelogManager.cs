@@ -49,7 +49,7 @@ namespace GalsaTra
                 var sb = new System.Text.StringBuilder();
                 // Apply in order of appearance (oldest to newest).
                 // The sequence of positions in the XML is already consistent with the current document state.
-                foreach (var batch in entries.GroupBy(e => e.Timestamp).ToList())
+                foreach (var batch in entries.GroupBy(e => e.Timestamp))
                 {
                     foreach (var action in batch)
                     {
@@ -188,8 +188,7 @@ namespace GalsaTra
                     }
 
                     string normalizedContent = entry.Content.Replace("\r\n", "\r").Replace("\r", "\r\n");
-                    var snapshotElement = new XElement(ns + "s", new XCData(normalizedContent));
-                    tag.Add(snapshotElement);
+                    tag.Add(new XElement(ns + "s", new XCData(normalizedContent)));
                     root.Add(tag);
                 }
 
@@ -198,15 +197,13 @@ namespace GalsaTra
                 var sb = new System.Text.StringBuilder();
                 using (var writer = XmlWriter.Create(sb, settings)) xdoc.Save(writer);
 
-                string newXmlString = sb.ToString();
-
                 // Remove all existing log parts of this namespace to avoid leftovers
                 foreach (CustomXMLPart p in doc.CustomXMLParts.SelectByNamespace(XML_NAMESPACE))
                 {
                     try { p.Delete(); } catch { }
                 }
 
-                return doc.CustomXMLParts.Add(newXmlString);
+                return doc.CustomXMLParts.Add(sb.ToString());
             }
             catch (Exception)
             {
